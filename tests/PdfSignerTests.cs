@@ -53,7 +53,8 @@ namespace Security.Tests
         public void SignFileSignsPdfBytes()
         {
             var signed = PdfSigner.SignFile(TwoPagePdf(), Cert, new SignatureInfo(), "0101234567", DateTime.Now, "Công ty A");
-            AssertValidSignature(signed.Content, "0101234567");
+            var fields = AssertValidSignature(signed.Content, "0101234567");
+            Assert.Equal("SHA256", fields.VerifySignature("0101234567").GetHashAlgorithm());
         }
 
         [Fact]

@@ -28,7 +28,7 @@ namespace Core.SignServer.LibPdf
             //Lưu certificate vào HashObject       
             string base64cert = Convert.ToBase64String(cert.RawData);
             //Tạo ra Hashvalue
-            var hashObj = CreateHash(sourcePath, base64cert, sigInfo, signFieldName, signDate, companyName, "sha1");
+            var hashObj = CreateHash(sourcePath, base64cert, sigInfo, signFieldName, signDate, companyName, "sha256");
             //Đọc Privatekey trên source
             RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)cert.PrivateKey;
 
@@ -57,7 +57,7 @@ namespace Core.SignServer.LibPdf
             //Lưu certificate vào HashObject       
             string base64cert = Convert.ToBase64String(cert.RawData);
             //Tạo ra Hashvalue
-            var hashObj = CreateHash(content, base64cert, sigInfo, signFieldName, signDate, companyName, "sha1");
+            var hashObj = CreateHash(content, base64cert, sigInfo, signFieldName, signDate, companyName, "sha256");
             //Đọc Privatekey trên source
             RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)cert.PrivateKey;
 
