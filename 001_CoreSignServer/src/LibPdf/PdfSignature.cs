@@ -152,6 +152,8 @@ namespace Core.SignServer.LibPdf
             }
             catch (ArgumentException e)
             {
+                reader.Close();
+                sg.Close();
                 throw new DuplicateSignatureException(e);
             }
             var bcCertParser = new X509CertificateParser();
@@ -163,7 +165,17 @@ namespace Core.SignServer.LibPdf
             string pathArial = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "times.ttf");
 
             //Tạo font
-            var baseFont = BaseFont.CreateFont(pathArial, BaseFont.IDENTITY_H, false);
+            BaseFont baseFont;
+            try
+            {
+                baseFont = BaseFont.CreateFont(pathArial, BaseFont.IDENTITY_H, false);
+            }
+            catch (Exception e)
+            {
+                reader.Close();
+                sg.Close();
+                throw e;
+            }
             var font = new iTextSharp.text.Font(baseFont, 10, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.RED);
             var font11 = new iTextSharp.text.Font(baseFont, 11, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.BLACK);
 
@@ -264,6 +276,7 @@ namespace Core.SignServer.LibPdf
 
             if (dic == null)
             {
+                reader.Close();
                 throw new Exception("No field");
             }
 
@@ -296,6 +309,7 @@ namespace Core.SignServer.LibPdf
             }
             else
             {
+                reader.Close();
                 throw new Exception("PreSign: Single exclusion space supported");
             }
         }
