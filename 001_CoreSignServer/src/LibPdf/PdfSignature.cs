@@ -162,13 +162,13 @@ namespace Core.SignServer.LibPdf
             // Creating the appearance
 
             //Chọn font chữ trong hệ thống
-            string pathArial = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "times.ttf");
+            string fontPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "times.ttf");
 
             //Tạo font
             BaseFont baseFont;
             try
             {
-                baseFont = BaseFont.CreateFont(pathArial, BaseFont.IDENTITY_H, false);
+                baseFont = BaseFont.CreateFont(fontPath, BaseFont.IDENTITY_H, false);
             }
             catch (Exception e)
             {
@@ -359,22 +359,22 @@ namespace Core.SignServer.LibPdf
                 PdfPKCS7 sig = new PdfPKCS7(null, certChain, _hashAlgorithmName, false);
                 sig.SetExternalDigest(signature, null, _signAlgo);
                 byte[] encodedSig = sig.GetEncodedPKCS7(hash, signDate, null, null, null, CryptoStandard.CMS);
-                int contentLenght = (int)(gap[2] - gap[1]) - 2;
+                int contentLength = (int)(gap[2] - gap[1]) - 2;
 
-                if ((contentLenght & 1) != 0)
+                if ((contentLength & 1) != 0)
                     throw new DocumentException("Gap is not a mutiple of 2");
 
-                contentLenght /= 2;
-                if (contentLenght < encodedSig.Length)
+                contentLength /= 2;
+                if (contentLength < encodedSig.Length)
                     throw new DocumentException("Not enough space");
 
                 MemoryStream ss = new MemoryStream();
                 iTextSharp.text.io.StreamUtil.CopyBytes(raf, 0, gap[1] + 1, ss);
-                ByteBuffer bb = new ByteBuffer((contentLenght) * 2);
+                ByteBuffer bb = new ByteBuffer((contentLength) * 2);
                 foreach (byte bv in encodedSig)
                     bb.AppendHex(bv);
 
-                int missing = (contentLenght - encodedSig.Length) * 2;
+                int missing = (contentLength - encodedSig.Length) * 2;
                 for (int i = 0; i < missing; ++i)
                     bb.Append((byte)48);
 
