@@ -370,7 +370,7 @@ namespace Core.SignServer.LibPdf
 
                 MemoryStream ss = new MemoryStream();
                 iTextSharp.text.io.StreamUtil.CopyBytes(raf, 0, gap[1] + 1, ss);
-                ByteBuffer bb = new ByteBuffer((contentLength) * 2);
+                ByteBuffer bb = new ByteBuffer(contentLength * 2);
                 foreach (byte bv in encodedSig)
                     bb.AppendHex(bv);
 
@@ -379,7 +379,7 @@ namespace Core.SignServer.LibPdf
                     bb.Append((byte)48);
 
                 bb.WriteTo(ss);
-                iTextSharp.text.io.StreamUtil.CopyBytes(raf, (long)gap[2] - 1, (long)gap[3] + 1, ss);
+                iTextSharp.text.io.StreamUtil.CopyBytes(raf, gap[2] - 1, gap[3] + 1, ss);
                 ss.Close();
                 bb.Close();
                 reader.Close();
@@ -396,9 +396,7 @@ namespace Core.SignServer.LibPdf
 
         string GetHashAlgorithmNameFromDigest(byte[] digest)
         {
-            int algolength = digest.Length;
-            
-            switch(algolength)
+            switch(digest.Length)
             {
                 case 20:
                     return "sha1";

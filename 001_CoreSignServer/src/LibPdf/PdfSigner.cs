@@ -170,10 +170,8 @@ namespace Core.SignServer.LibPdf
 
             //Chuan bi dữ liệu để PDF trả về các giá trị cho server tự xử lý
             // và PDF tạm lưu lại file path cho ng` sau kí trả chữ ký lại
-            Dictionary<string, byte[]> hash = new Dictionary<string, byte[]>();
-
             string hashAlgorithmName;
-            hash = pdfSignAPI.CreateHash(sourceContent, tempFile, signFieldName, cert, sigInfo, signDate, companyName, out hashAlgorithmName);
+            Dictionary<string, byte[]> hash = pdfSignAPI.CreateHash(sourceContent, tempFile, signFieldName, cert, sigInfo, signDate, companyName, out hashAlgorithmName);
             
                 
             HashObject data = new HashObject()
@@ -250,7 +248,7 @@ namespace Core.SignServer.LibPdf
         {
             string tempFile = GetTempFilePath(key, ".pdf");
             string tempInfoPath = GetTempFilePath(key, ".json");
-            string base64Hash, base64Cert, signFieldName;
+            string signFieldName;
             byte[] tempHash;
             X509Certificate2 cert;
             DateTime signDate;
@@ -261,13 +259,11 @@ namespace Core.SignServer.LibPdf
                 string json = File.ReadAllText(tempInfoPath);
                 savedInfo = JsonConvert.DeserializeObject<SavedInfo>(json);
 
-                base64Hash = savedInfo.base64Hash;
-                tempHash = Convert.FromBase64String(base64Hash);
+                tempHash = Convert.FromBase64String(savedInfo.base64Hash);
                 signDate = DateTime.ParseExact(
                     savedInfo.signDateString, 
                     "dd/MM/yyyy HH:mm:ss", null);
-                base64Cert = savedInfo.base64Cert;
-                cert = new X509Certificate2(Convert.FromBase64String(base64Cert));
+                cert = new X509Certificate2(Convert.FromBase64String(savedInfo.base64Cert));
                 
                 signFieldName = savedInfo.signFieldName;
             }
